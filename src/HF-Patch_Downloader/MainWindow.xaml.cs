@@ -788,6 +788,13 @@ namespace HF_Patch_Downloader
             }
             finally
             {
+                // A download that failed or was cancelled goes back to the patch selection, so it can be downloaded again
+                if (_downloadCancelToken != null)
+                {
+                    SelectionTabs.Visibility = Visibility.Visible;
+                    SelectionBox.Visibility = Visibility.Visible;
+                    DownloadingBox.Visibility = Visibility.Hidden;
+                }
                 _downloadCancelToken = null;
             }
         }
