@@ -560,24 +560,14 @@ namespace HF_Patch_Downloader
             {
                 if (!IsInitialized) return;
 
-                switch (ManualTypeDropdown.SelectedItem)
+                if (ManualTypeDropdown.SelectedItem is ComboBoxItem { Tag: string patchType } &&
+                    ManualVersionDropdown.SelectedItem is ComboBoxItem { Tag: HfPatchInfo patchInfo } combo)
                 {
-                    case ComboBoxItem { Tag: string patchType }:
-                        {
-                            switch (ManualVersionDropdown.SelectedItem)
-                            {
-                                case ComboBoxItem { Tag: HfPatchInfo patchInfo } combo:
-                                    {
-                                        SetInterfaceLock(true);
+                    SetInterfaceLock(true);
 
-                                        await SetSelectedPatch(patchInfo, combo.Content.ToString() ?? "", Path.GetFileName(patchType), null);
+                    await SetSelectedPatch(patchInfo, combo.Content.ToString() ?? "", Path.GetFileName(patchType), null);
 
-                                        return;
-                                    }
-                            }
-
-                            break;
-                        }
+                    return;
                 }
 
                 ClearSelectedPatch();
