@@ -144,13 +144,11 @@ namespace HF_Patch_Downloader
                     .OrderBy(x => x)
                     .ToList(),
             });
-            var lookup = searchResult.SelectMany(x => x.gameDirs.Select(gameDir => new
+            return searchResult.SelectMany(x => x.gameDirs.Select(gameDir => new
                                   {
-                                      patch = x.patch,
+                                      x.patch,
                                       gameDir,
                                   })).ToLookup(x => x.patch, x => x.gameDir);
-
-            return lookup;
         }
 
         private async void LoadPatchList()
