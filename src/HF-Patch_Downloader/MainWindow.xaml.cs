@@ -491,8 +491,8 @@ namespace HF_Patch_Downloader
             if (_GetPatchTypesCache.TryGetValue(path, out var names))
                 return names;
 
-            var serverVersions = await _ftp.GetNameListing(path);
-            names = serverVersions.Where(x => x != ".search_index.gz").ToArray();
+            var serverTypes = await _ftp.GetNameListing(path);
+            names = serverTypes.Where(x => x != ".search_index.gz").ToArray();
 
             _GetPatchTypesCache[path] = names;
             return names;
